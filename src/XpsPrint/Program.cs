@@ -168,7 +168,7 @@ namespace XpsPrint
                 {
                     for (int i = 0; i < copies; i++)
                     {
-                        System.Printing.XpsDocumentWriter xpsw = System.Printing.PrintQueue.CreateXpsDocumentWriter(printer);
+                        System.Windows.Xps.XpsDocumentWriter xpsw = System.Printing.PrintQueue.CreateXpsDocumentWriter(printer);
                         xpsw.Write(xpsFile);
                     }
                 }
