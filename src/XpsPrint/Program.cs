@@ -75,12 +75,12 @@ namespace XpsPrint
             string xpsFilePath;
             int copies;
 
-            string defaultPrinterName = null;
+            string printerName = null;
             xpsFilePath = args[1];
 
             if (args.Length > 3)
             {
-                defaultPrinterName = args[2];
+                printerName = args[2];
             }
 
             copies = int.Parse(args[args.Length -1]);
@@ -91,9 +91,9 @@ namespace XpsPrint
             
                 System.Printing.PrintQueue printer = null;
 
-                if (defaultPrinterName != null && defaultPrinterName.StartsWith("\\\\"))
+                if (printerName != null && printerName.StartsWith("\\\\"))
                 {
-                    string[] printerNameParts = defaultPrinterName.Substring(2).Split('\\');
+                    string[] printerNameParts = printerName.Substring(2).Split('\\');
 
                     if (printerNameParts != null && printerNameParts.Length == 2)
                     {
@@ -111,9 +111,9 @@ namespace XpsPrint
                 {
                     // Get the named local print queue.
                     System.Printing.LocalPrintServer printServer = new System.Printing.LocalPrintServer();
-                    if (defaultPrinterName != null)
+                    if (printerName != null)
                     {
-                        printer = printServer.GetPrintQueue(defaultPrinterName);
+                        printer = printServer.GetPrintQueue(printerName);
                     }
                 }
 
