@@ -217,7 +217,7 @@ namespace XpsPrint
 
                         do
                         {
-                            count = fileStream.Read(buffer, 0, 10 * 1024);
+                            count = fileStream.Read(buffer, 0, buffer.Length);
 
                             if (count > 0)
                             {
