@@ -1,7 +1,6 @@
 using System;
 using System.Drawing.Printing;
 using System.Printing;
-using System.Reflection;
 using System.Windows.Xps;
 using mshtml;
 using Microsoft.Win32;
@@ -12,7 +11,6 @@ namespace XPSPrint
     {
         static void PrintXPS(string file)
         {
-            Object defaultValue = Missing.Value;
             PrintServer printServer = new PrintServer();
             PrinterSettings printerSettings = new PrinterSettings();
             PrintQueue printQueue = new PrintQueue(printServer, printerSettings.PrinterName);
@@ -21,7 +19,6 @@ namespace XPSPrint
         }
         static void PrintHTML(string printer,string file)
         {
-            Object defaultValue = Missing.Value;
             var htmlDoc = new HTMLDocument();
             var ddoc = ((DispHTMLDocument)htmlDoc)
                 .createDocumentFromUrl(file,null);
